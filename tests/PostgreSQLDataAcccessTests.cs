@@ -3,7 +3,6 @@ using NpgsqlTypes;
 using System;
 using System.Data;
 using System.Linq;
-using QuizFaber_Database.DataAccess;
 using Xunit;
 
 namespace QuizFaber_Database.DataAccess.Tests
