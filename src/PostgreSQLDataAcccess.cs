@@ -373,7 +373,7 @@ namespace QuizFaber_Database.DataAccess
         protected override int doCountTables()
         {
             var index = 0;
-            var npgsqlConnection = new NpgsqlConnection(this.connString);
+            using var npgsqlConnection = new NpgsqlConnection(this.connString);
             npgsqlConnection.Open();
             foreach (DataRow row in npgsqlConnection.GetSchema("tables").Rows)
             {
