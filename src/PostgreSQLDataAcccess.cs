@@ -1,14 +1,13 @@
 using Npgsql;
 using System;
 using System.Data;
-using System.Data.Common;
 using System.Net;
 
 namespace QuizFaber_Database.DataAccess
 {
     /// <summary>
-    /// PostgreSQL implementation of IDataAccess over Npgsql; every method casts the shared
-    /// connection and transaction to their Npgsql types, so they must come from this class's
+    /// PostgreSQL implementation of IDataAccess over Npgsql; its commands take the shared
+    /// connection and transaction as their Npgsql types, so they must come from this class's
     /// factories.
     /// </summary>
     public class PostgreSQLDataAcccess : IDataAccess
@@ -45,7 +44,7 @@ namespace QuizFaber_Database.DataAccess
         {
             // Uses the isolation level held by the base class; the connection must already be open
             // or Npgsql throws.
-            return ((NpgsqlConnection)this.dataConnection).BeginTransaction(this.levelOfIsolation);
+            return this.dataConnection.BeginTransaction(this.levelOfIsolation);
         }
 
         protected override string GetConnectionString(string address, string serverName, string databaseName, string userName, string password, bool trustedConnection, bool useSSL, string certificateName, int timeout)
@@ -58,7 +57,7 @@ namespace QuizFaber_Database.DataAccess
             {
                 // The same value sets both the connect timeout and the command timeout, e.g. 30
                 // gives ";Timeout=30;Command Timeout=30".
-                str += string.Format(";Timeout={0};Command Timeout={0}", (object)timeout);
+                str += string.Format(";Timeout={0};Command Timeout={0}", timeout);
             }
 
             if (useSSL)
@@ -79,8 +78,7 @@ namespace QuizFaber_Database.DataAccess
                 return;
             }
 
-            var connection = (NpgsqlConnection)this.dataConnection;
-            connection.Open();
+            this.dataConnection.Open();
             // While a connection is opened explicitly, autoConnect is cleared; CloseConnection
             // sets it back.
             this.autoConnect = false;
@@ -93,8 +91,7 @@ namespace QuizFaber_Database.DataAccess
                 return;
             }
 
-            var connection = (NpgsqlConnection)this.dataConnection;
-            connection.Close();
+            this.dataConnection.Close();
             this.autoConnect = true;
         }
 
@@ -105,8 +102,7 @@ namespace QuizFaber_Database.DataAccess
                 return;
             }
 
-            var connection = (NpgsqlConnection)this.dataConnection;
-            connection.Dispose();
+            this.dataConnection.Dispose();
             // Clearing the field makes later Open/Close/Destroy calls return without doing
             // anything.
             this.dataConnection = null;
@@ -132,7 +128,7 @@ namespace QuizFaber_Database.DataAccess
             // connection has closed.
             if (this.dataConnection != null && this.dataConnection.State == ConnectionState.Open && this.dataTransaction != null)
             {
-                ((DbTransaction)this.dataTransaction).Commit();
+                this.dataTransaction.Commit();
                 this.hasChanged = false;
                 this.dataTransaction = null;
                 return true;
@@ -146,7 +142,7 @@ namespace QuizFaber_Database.DataAccess
             // for BeginTransaction.
             if (this.dataConnection != null && this.dataConnection.State == ConnectionState.Open && this.dataTransaction != null)
             {
-                ((DbTransaction)this.dataTransaction).Rollback();
+                this.dataTransaction.Rollback();
                 this.hasChanged = false;
                 this.dataTransaction = null;
                 return true;
@@ -228,7 +224,7 @@ namespace QuizFaber_Database.DataAccess
 
             if (this.dataTransaction != null)
             {
-                sqlCommand.Transaction = this.dataTransaction as NpgsqlTransaction;
+                sqlCommand.Transaction = this.dataTransaction;
             }
 
             var value = sqlCommand.ExecuteScalar();
