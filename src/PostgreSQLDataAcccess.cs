@@ -51,23 +51,23 @@ namespace QuizFaber_Database.DataAccess
         {
             // Only address, user, password and database are used; serverName, trustedConnection
             // and certificateName have no effect here.
-            string str = string.Format("Host={0};Username={1};Password={2};Database={3}", address, userName, password, databaseName);
+            string connectionString = string.Format("Host={0};Username={1};Password={2};Database={3}", address, userName, password, databaseName);
             // Zero or a negative timeout leaves both timeouts at the driver defaults.
             if (timeout > 0)
             {
                 // The same value sets both the connect timeout and the command timeout, e.g. 30
                 // gives ";Timeout=30;Command Timeout=30".
-                str += string.Format(";Timeout={0};Command Timeout={0}", timeout);
+                connectionString += string.Format(";Timeout={0};Command Timeout={0}", timeout);
             }
 
             if (useSSL)
             {
                 // VerifyFull requires an encrypted link and a server certificate that validates
                 // and matches the host.
-                str += ";SSL Mode=VerifyFull";
+                connectionString += ";SSL Mode=VerifyFull";
             }
 
-            return str;
+            return connectionString;
         }
 
 
@@ -154,18 +154,18 @@ namespace QuizFaber_Database.DataAccess
         {
             // The table name, filter and order are joined as raw SQL text, so callers supply them
             // already valid for PostgreSQL.
-            string str = "SELECT * FROM " + dataTable.TableName;
+            string query = "SELECT * FROM " + dataTable.TableName;
             if (!string.IsNullOrEmpty(filter))
             {
-                str = str + " WHERE " + filter;
+                query = query + " WHERE " + filter;
             }
 
             if (!string.IsNullOrEmpty(order))
             {
-                str = str + " ORDER BY " + order;
+                query = query + " ORDER BY " + order;
             }
 
-            return str;
+            return query;
         }
 
         /// <summary>
@@ -320,8 +320,7 @@ namespace QuizFaber_Database.DataAccess
                 return;
             }
 
-            var rows = changes.Rows.Count;
-            if (rows == 0)
+            if (changes.Rows.Count == 0)
             {
                 return;
             }
@@ -368,7 +367,7 @@ namespace QuizFaber_Database.DataAccess
         /// </summary>
         protected override int doCountTables()
         {
-            var index = 0;
+            var count = 0;
             using var npgsqlConnection = new NpgsqlConnection(this.connString);
             npgsqlConnection.Open();
             foreach (DataRow row in npgsqlConnection.GetSchema("tables").Rows)
@@ -376,11 +375,11 @@ namespace QuizFaber_Database.DataAccess
                 var type = (string)row["TABLE_TYPE"];
                 if (type == "TABLE" || type == "BASE TABLE")
                 {
-                    ++index;
+                    ++count;
                 }
             }
             npgsqlConnection.Close();
-            return index;
+            return count;
         }
 
         public override void Dispose()
